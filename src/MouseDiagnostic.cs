@@ -56,7 +56,7 @@ namespace Torritix.TechHub.Plugins
 
         public override List<string> GetItemIds(Guid diagnosticId)
         {
-            return GetValidItemIds();
+            return MouseWrapper.GetValidItemIds();
         }
 
         public override List<CommodityDataCommonFormat> CollectData(CancellationToken cancellationToken)
