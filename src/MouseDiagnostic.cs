@@ -38,6 +38,7 @@ namespace Torritix.TechHub.Plugins
         internal const string CollectErrorMessage = "Failure executing the Mouse Telemetry Data Collection.";
         internal const string IdmName = "MouseIDM";
         internal const string ErrorMessage = "Failure during the Mouse diagnostic";
+        private const int StatusPollIntervalMs = 100;
 
 
         public MouseDiagnostic(IAgent agent)
@@ -187,12 +188,15 @@ namespace Torritix.TechHub.Plugins
                     if (UiEngineInterfaceProxy is not null)
                     {
                         await UiEngineInterfaceProxy.InvokeUI(IdmName, 0, "0", null, cancellationToken);
-                        // Polls with no delay until the UI service returns a non-empty status; if
-                        // it keeps returning empty, this loop never ends and does not check the
-                        // token.
+                        // Polls until the UI service returns a non-empty status, pausing after each
+                        // empty one; cancelling the token ends the pause with an exception.
                         while (diagResult == string.Empty)
                         {
                             diagResult = await UiEngineInterfaceProxy.GetTestStatus();
+                            if (diagResult == string.Empty)
+                            {
+                                await Task.Delay(StatusPollIntervalMs, cancellationToken);
+                            }
                         }
                         // The returned error codes are not used; only the call itself is made.
                         await UiEngineInterfaceProxy.GetTestErrorCodes();
@@ -210,8 +214,8 @@ namespace Torritix.TechHub.Plugins
                 }
                 catch (Exception e)
                 {
-                    // Any exception, including cancellation thrown by InvokeUI, is recorded as
-                    // ResultType.Other instead of being rethrown.
+                    // Any exception, including cancellation thrown by InvokeUI or the poll pause, is
+                    // recorded as ResultType.Other instead of being rethrown.
                     progressData.Result = ResultType.Other;
                     progressData.ResultKey = GetMappedResultKey(progressData.Result);
                     (result.OverallResult.ResultString, result.OverallResult.Result) = EvaluateOverallResult(new()

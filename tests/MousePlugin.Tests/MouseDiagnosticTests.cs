@@ -101,6 +101,15 @@ namespace Torritix.TechHub.Plugins.Tests
 
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
                 RunAsync(new() { FirstMouse }, new MouseDiagnosticArguments(), null, new CancellationToken(true)));
+
+            // A UI that keeps answering blank is polled with a pause and let go when the token is cancelled.
+            var blankLines = new BlankLines();
+            using var cancellation = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+            var waited = await RunAsync(new() { FirstMouse },
+                new MouseDiagnosticArguments() { UiEngineInterfaceProxy = new UiEngineServer(blankLines, TextWriter.Null) },
+                null, cancellation.Token).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("idiag.result.other", Assert.Single(waited).Item.OverallResult.ResultString);
+            Assert.InRange(blankLines.Reads, 1, 10);
         }
 
         /// <summary>
@@ -130,6 +139,17 @@ namespace Torritix.TechHub.Plugins.Tests
             public List<ProgressUpdate> Updates { get; } = new();
 
             public void Report(ProgressUpdate update) => Updates.Add(update);
+        }
+
+        private class BlankLines : TextReader
+        {
+            public int Reads { get; private set; }
+
+            public override string ReadLine()
+            {
+                Reads++;
+                return string.Empty;
+            }
         }
     }
 }
