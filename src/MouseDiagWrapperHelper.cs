@@ -19,13 +19,13 @@ namespace Torritix.TechHub.Plugins
             if (_getConfiguration == null) { throw new NotImplementedException(); }
             // The wrapper returns one line per device with comma-separated fields, and blank lines
             // are dropped. A null or non-string result gives an empty list.
-            var Mouses = (_getConfiguration.Invoke(_wrapper, null) as string)?.Split("\n", StringSplitOptions.RemoveEmptyEntries);
+            var mouseLines = (_getConfiguration.Invoke(_wrapper, null) as string)?.Split("\n", StringSplitOptions.RemoveEmptyEntries);
             var validItemIds = new List<string>() { };
-            if (Mouses != null && Mouses.Any())
+            if (mouseLines != null && mouseLines.Any())
             {
-                foreach (var Mouse in Mouses)
+                foreach (var mouseLine in mouseLines)
                 {
-                    var parts = Mouse.Split(",", StringSplitOptions.RemoveEmptyEntries);
+                    var parts = mouseLine.Split(",", StringSplitOptions.RemoveEmptyEntries);
                     // The item id is the second field; lines with fewer than two non-empty fields
                     // are skipped.
                     if (parts.Length > 1)

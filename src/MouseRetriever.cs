@@ -37,22 +37,22 @@ namespace Torritix.TechHub.Plugins
                 // Cancellation is only checked once, before enumeration; after that the collection
                 // runs to the end.
                 cancellationToken.ThrowIfCancellationRequested();
-                var mouseise = GetAllMouseData();
+                var mice = GetAllMouseData();
                 // A null or empty device list gives an empty result, never null.
-                if (mouseise == null || mouseise.Count == 0)
+                if (mice == null || mice.Count == 0)
                 {
                     return new();
                 }
-                var telemetryDataList = new List<CommodityDataCommonFormat>(mouseise.Count);
+                var telemetryDataList = new List<CommodityDataCommonFormat>(mice.Count);
 
-                foreach (MouseDataEx mouse in mouseise)
+                foreach (MouseDataEx mouse in mice)
                 {
-                    var mouseCommonTelemetData = CommodityDataCommonFormat.GetCommonType(
+                    var mouseTelemetryData = CommodityDataCommonFormat.GetCommonType(
                         new MouseDiagnosticResult().Metadata,
                         mouse.Info,
                         mouse.ItemId,
                         mouse.IsTestable, CommodityType.BusinessClient_Platform);
-                    telemetryDataList.Add(mouseCommonTelemetData);
+                    telemetryDataList.Add(mouseTelemetryData);
                 }
                 return telemetryDataList;
             }
