@@ -32,7 +32,7 @@ namespace Torritix.TechHub.Plugins
         private const string Version = "1.0.0.0";
         private const string Description = "Run the mouse diagnostic test";
         private IDiagWrapperHelper? _mouseWrapper;
-        private uiEngineServerInterfaces? UiEngineInterfaceProxy;
+        private uiEngineServerInterfaces? _uiEngineInterfaceProxy;
         private IMouseRetriever _retriever;
 
         internal const string CollectErrorMessage = "Failure executing the Mouse Telemetry Data Collection.";
@@ -107,7 +107,7 @@ namespace Torritix.TechHub.Plugins
 
             // Stored in a field so RunTestAsync can read it; this field is shared by every call on
             // this instance.
-            UiEngineInterfaceProxy = arguments.UiEngineInterfaceProxy;
+            _uiEngineInterfaceProxy = arguments.UiEngineInterfaceProxy;
             var results = new List<DiagnosticsDatatypeItem<MouseDiagnosticResult>>();
             foreach (var device in mouseDevices)
             {
@@ -185,21 +185,21 @@ namespace Torritix.TechHub.Plugins
                     _log.Debug($"{nameof(MouseDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: {progressData.OverallProgress}% done");
 
                     string diagResult = string.Empty;
-                    if (UiEngineInterfaceProxy is not null)
+                    if (_uiEngineInterfaceProxy is not null)
                     {
-                        await UiEngineInterfaceProxy.InvokeUI(IdmName, 0, "0", null, cancellationToken);
+                        await _uiEngineInterfaceProxy.InvokeUI(IdmName, 0, "0", null, cancellationToken);
                         // Polls until the UI service returns a non-empty status, pausing after each
                         // empty one; cancelling the token ends the pause with an exception.
                         while (diagResult == string.Empty)
                         {
-                            diagResult = await UiEngineInterfaceProxy.GetTestStatus();
+                            diagResult = await _uiEngineInterfaceProxy.GetTestStatus();
                             if (diagResult == string.Empty)
                             {
                                 await Task.Delay(StatusPollIntervalMs, cancellationToken);
                             }
                         }
                         // The returned error codes are not used; only the call itself is made.
-                        await UiEngineInterfaceProxy.GetTestErrorCodes();
+                        await _uiEngineInterfaceProxy.GetTestErrorCodes();
                     }
                     // When no UI proxy was supplied, diagResult stays empty and is mapped like any
                     // other status string.
