@@ -20,7 +20,7 @@ namespace Torritix.TechHub.Plugins
             // The wrapper returns one line per device with comma-separated fields, and blank lines
             // are dropped. A null or non-string result gives an empty list.
             var mouseLines = (_getConfiguration.Invoke(_wrapper, null) as string)?.Split("\n", StringSplitOptions.RemoveEmptyEntries);
-            var validItemIds = new List<string>() { };
+            var validItemIds = new List<string>();
             if (mouseLines != null && mouseLines.Any())
             {
                 foreach (var mouseLine in mouseLines)

@@ -113,7 +113,7 @@ namespace Torritix.TechHub.Plugins
             {
                 // Percent of devices handled once this one is done, e.g. device 2 of 3 gives 200 /
                 // 3 = 66. Integer truncation means it only reaches 100 on the last device.
-                var overallProgress = (int)((double)(deviceIndex * 100) / totalDeviceCount);
+                var overallProgress = deviceIndex * 100 / totalDeviceCount;
 
                 // Devices that are absent or report a problem code only get a progress update and
                 // add no entry to the returned list, so the result count can be below the device
